@@ -922,6 +922,8 @@ namespace VacuumShaders.FlatMeshGenerator {
             if(terrain.terrainData.splatPrototypes == null || terrain.terrainData.splatPrototypes.Length == 0) {
                 buildInfo.Add(CONVERTION_INFO.Terrain_Has_No_Textures);
                 buildInfoFull.Add("(" + terrain.name + ") has no splat textures. Terrain texture will not be baked.");
+                // No layers to sum, so the conversion still runs and every colour stays clear.
+                splatmaps = new Texture2D[0];
                 return CONVERTION_INFO.Terrain_Splatmap_Is_Null;
             }
 
