@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using VacuumShaders.FlatMeshGenerator;
 using Xunit;
@@ -105,16 +104,9 @@ public class FlatMeshTests : SceneFixture {
 
     [Fact]
     public void GenerateFlatMesh_SamplesTheMipLevelChosenByTheBias() {
-        // Left half white, right half black: level 0 is white at the first triangle's centroid,
-        // level 1 is 2 × 2 and level 2 a single grey texel.
-        Color _black = new Color(0, 0, 0, 1);
-        Color[] _pixels = Enumerable.Range(0, 16).Select(i => i % 4 < 2 ? Color.white : _black).ToArray();
-        Texture2D _withMips = new Texture2D(4, 4);
-        _withMips.SetPixels(_pixels);
-        _withMips.Apply();
-        Texture2D _noMips = new Texture2D(4, 4, TextureFormat.ARGB32, false);
-        _noMips.SetPixels(_pixels);
-        _noMips.Apply();
+        // Level 0 is white at the first triangle's centroid.
+        Texture2D _withMips = HalfWhite(true);
+        Texture2D _noMips = HalfWhite(false);
         FlatMeshOptions _options = Options(null, "_MainTex");
         _options.texture_1_useMipmap = true;
         INFO[] _info;

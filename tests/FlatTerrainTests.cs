@@ -106,15 +106,8 @@ public class FlatTerrainTests : SceneFixture {
 
     [Fact]
     public void GenerateFlatTerrain_SamplesTheMipLevelChosenByTheBias() {
-        // Left half white, right half black: the last level is a single grey texel.
-        Color _black = new Color(0, 0, 0, 1);
-        Color[] _pixels = Enumerable.Range(0, 16).Select(i => i % 4 < 2 ? Color.white : _black).ToArray();
-        Texture2D _withMips = new Texture2D(4, 4);
-        _withMips.SetPixels(_pixels);
-        _withMips.Apply();
-        Texture2D _noMips = new Texture2D(4, 4, TextureFormat.ARGB32, false);
-        _noMips.SetPixels(_pixels);
-        _noMips.Apply();
+        Texture2D _withMips = HalfWhite(true);
+        Texture2D _noMips = HalfWhite(false);
         FlatTerrainOptions _options = Options(1, 3);
         _options.useMipmap = true;
         _options.mipmapBias = 1;

@@ -43,6 +43,19 @@ public abstract class SceneFixture : IDisposable {
         return _t;
     }
 
+    // 4 × 4, left half white and right half black, so each mip level samples differently: level 1
+    // is white and black columns, level 2 a single grey texel.
+    protected static Texture2D HalfWhite(bool mipChain) {
+        Texture2D _t = new Texture2D(4, 4, TextureFormat.ARGB32, mipChain);
+        _t.SetPixels(Array.ConvertAll(new Color[16], c => Color.white));
+        for(int y = 0; y < 4; y++) {
+            _t.SetPixel(2, y, new Color(0, 0, 0, 1));
+            _t.SetPixel(3, y, new Color(0, 0, 0, 1));
+        }
+        _t.Apply();
+        return _t;
+    }
+
     protected static Material MaterialWith(params (string name, object value)[] properties) {
         Material _m = new Material(null);
         foreach((string _name, object _value) in properties) {
