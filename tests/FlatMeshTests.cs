@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using VacuumShaders.FlatMeshGenerator;
 using Xunit;
@@ -57,6 +58,7 @@ public class FlatMeshTests : SceneFixture {
         Material _a = MaterialWith(("_Color", new Color(0.5f, 1, 1, 1)), ("_MainTex", _main), ("_Detail", Plain(new Color(1, 0.5f, 0.5f, 0.5f))));
         Material _b = MaterialWith(("_Color", new Color(1, 1, 0.5f, 1)), ("_MainTex", _main));
         GameObject _quad = Quad("Rock.01", new Color(1, 0.5f, 1, 1), true, _a, _b);
+        _quad.GetComponent<MeshFilter>().sharedMesh.normals = new[] { new Vector3(0, 0, -1), new Vector3(0, 0, -1), new Vector3(0, 3, -1), new Vector3(0, -3, -1) };
         FlatMeshOptions _options = Options("_Color", "_MainTex", "_Detail");
         _options.texture_2_blendType = FlatMeshOptions.BLEND_TYPE.Multiply;
         _options.includeVertexColor = true;
@@ -68,7 +70,10 @@ public class FlatMeshTests : SceneFixture {
         Assert.Equal(6, _flat.vertexCount);
         Assert.Equal(2, _flat.subMeshCount);
         Assert.Equal(new[] { 3, 4, 5 }, _flat.GetTriangles(1));
-        Assert.All(_flat.normals, n => Assert.Equal(-1, n.z, 5));
+        // Each corner gets its triangle's averaged normal.
+        Vector3[] _normals = _flat.normals;
+        Assert.All(_normals.Take(3), n => Assert.Equal(new Vector3(0, 0.707f, -0.707f).ToString(), n.ToString()));
+        Assert.All(_normals.Skip(3), n => Assert.Equal(new Vector3(0, 0, -1).ToString(), n.ToString()));
         Assert.Equal(new[] { INFO.Material_Has_No_Variable_Texture }, _info);
         Color[] _colors = _flat.colors;
         AssertColor(new Color(0.2f, 0.2f, 0.3f, 1), _colors[0]);

@@ -8,9 +8,10 @@ using INFO = VacuumShaders.FlatMeshGenerator.FlatMeshGenerator.CONVERTION_INFO;
 public class FlatTerrainTests : SceneFixture {
     static readonly Color Red = new Color(1, 0, 0, 0.25f);
     static readonly Color Blue = new Color(0, 0, 1, 1);
+    static readonly Color Mixed = new Color(0.25f, 0, 0.75f, 0.8125f);
 
     // 100 × 20 × 100 with a peak in the middle; the left alphamap column is all red, the right
-    // all blue.
+    // one quarter red and three quarters blue.
     Terrain Hill(params Texture2D[] layers) {
         TerrainData _data = new TerrainData();
         _data.size = new Vector3(100, 20, 100);
@@ -18,7 +19,7 @@ public class FlatTerrainTests : SceneFixture {
         _data.SetHeights(0, 0, new float[,] { { 0, 0, 0 }, { 0, 1, 0 }, { 0, 0, 0 } });
         _data.splatPrototypes = layers.Select(t => new SplatPrototype { texture = t, tileSize = new Vector2(100, 100) }).ToArray();
         _data.alphamapResolution = 2;
-        _data.SetAlphamaps(0, 0, new float[,,] { { { 1, 0 }, { 0, 1 } }, { { 1, 0 }, { 0, 1 } } });
+        _data.SetAlphamaps(0, 0, new float[,,] { { { 1, 0 }, { 0.25f, 0.75f } }, { { 1, 0 }, { 0.25f, 0.75f } } });
         Terrain _terrain = Make("Hill").AddComponent<Terrain>();
         _terrain.terrainData = _data;
         return _terrain;
@@ -49,10 +50,10 @@ public class FlatTerrainTests : SceneFixture {
         Assert.Equal(24, _whole.vertexCount);
         Assert.Equal(20, _whole.vertices.Max(v => v.y), 3);
         Assert.Equal(100, _whole.vertices.Max(v => v.x), 3);
-        // The first triangle's centroid lies in the red column, the second one's in the blue.
+        // The first triangle's centroid lies in the red column, the second one's in the mixed.
         AssertColor(Red, _whole.colors[0]);
         AssertColor(Red, _whole.colors[2]);
-        AssertColor(Blue, _whole.colors[3]);
+        AssertColor(Mixed, _whole.colors[3]);
         Assert.Equal(new Vector3(7, 0, 7).ToString(), _terrain.transform.position.ToString());
 
         Mesh[] _grid = Convert(_terrain, Options(2, 3), out _info, out _full);
@@ -70,7 +71,7 @@ public class FlatTerrainTests : SceneFixture {
             }
         }
         AssertColor(Red, _grid[0].colors[0]);
-        AssertColor(Blue, _grid[3].colors[0]);
+        AssertColor(Mixed, _grid[3].colors[0]);
     }
 
     [Theory]
@@ -91,7 +92,7 @@ public class FlatTerrainTests : SceneFixture {
 
     [Fact]
     public void GenerateFlatTerrain_SmoothAveragesTheCornerSamples() {
-        // The first triangle's corners lie over red, red and blue.
+        // The first triangle's corners lie over red, red and mixed.
         FlatTerrainOptions _options = Options(1, 3);
         _options.samplingType = FlatTerrainOptions.SAMPLING_TYPE.Smooth;
         _options.alpha = FlatTerrainOptions.ALPHA.One;
@@ -100,8 +101,8 @@ public class FlatTerrainTests : SceneFixture {
 
         Mesh _mesh = Convert(Hill(Plain(Red), Plain(Blue)), _options, out _info, out _full)[0];
 
-        AssertColor(new Color(2 / 3f, 0, 1 / 3f, 1), _mesh.colors[0]);
-        AssertColor(new Color(2 / 3f, 0, 1 / 3f, 1), _mesh.colors[1]);
+        AssertColor(new Color(0.75f, 0, 0.25f, 1), _mesh.colors[0]);
+        AssertColor(new Color(0.75f, 0, 0.25f, 1), _mesh.colors[1]);
     }
 
     [Fact]

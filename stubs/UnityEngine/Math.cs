@@ -191,8 +191,6 @@ namespace UnityEngine {
         public byte g;
         public byte b;
         public byte a;
-
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 
     public static class Mathf {

@@ -70,8 +70,6 @@ namespace UnityEngine {
             get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) {
             this.name = name;
             tag = "Untagged";
