@@ -148,14 +148,20 @@ public class FlatTerrainTests : SceneFixture {
         List<string> _reports = new List<string>();
         GameObject _parent = Make("Parent");
         Quad("A", Color.white, false, MaterialWith()).transform.SetParent(_parent.transform);
+        GameObject _broken = Quad("Broken", Color.white, false, MaterialWith());
+        _broken.GetComponent<MeshFilter>().sharedMesh = null;
+        _broken.transform.SetParent(_parent.transform);
         Quad("B", Color.white, false, MaterialWith()).transform.SetParent(_parent.transform);
         INFO[] _info;
         string[] _full;
 
         FlatMeshGenerator.callback = (name, value) => _reports.Add(name + "|" + value);
-        FlatMeshGenerator.GenerateFlatMeshesAndThenCombine(_parent.transform, out _info, out _full, new FlatMeshOptions());
+        Mesh _combined = FlatMeshGenerator.GenerateFlatMeshesAndThenCombine(_parent.transform, out _info, out _full, new FlatMeshOptions());
 
-        Assert.Equal(new[] { "A |0", "B |0.5" }, _reports);
+        // A renderer that fails is skipped, yet reported, and the next one still gets its progress.
+        Assert.Equal(new[] { "A |0", "Broken |" + 1 / 3f, "B |" + 2 / 3f }, _reports);
+        Assert.Equal(new[] { INFO.Ok, INFO.Mesh_Is_Null, INFO.Ok }, _info);
+        Assert.Equal(12, _combined.vertexCount);
 
         _reports.Clear();
         FlatMeshGenerator.callback = (name, value) => _reports.Add(name + "|" + value);

@@ -216,6 +216,14 @@ namespace VacuumShaders.FlatMeshGenerator {
                 // Each call rebuilds and then discards the static report lists, so its results are
                 // copied into _bi and _bfi right after.
                 _meshes[i] = GenerateFlatMesh(_renderers[i], out _buildInfo, out _buildInfoFull, _data);
+
+                // Restored and merged before a failed renderer is skipped, so the later renderers
+                // are still reported and the failure stays in the merged report.
+                callback = _temp;
+
+                _bi.AddRange(_buildInfo);
+                _bfi.AddRange(_buildInfoFull);
+
                 if(_meshes[i] == null)
                     continue;
 
@@ -228,11 +236,6 @@ namespace VacuumShaders.FlatMeshGenerator {
 
                 // Reduced to one submesh each so the merged result is a single submesh.
                 RemoveSubMeshes(ref _meshes[i]);
-
-                callback = _temp;
-
-                _bi.AddRange(_buildInfo);
-                _bfi.AddRange(_buildInfoFull);
             }
 
 
