@@ -12,15 +12,20 @@ namespace UnityEngine {
     }
 
     public class Mesh : Object {
-        Vector3[] _vertices = new Vector3[0];
-        Vector3[] _normals = new Vector3[0];
-        Vector4[] _tangents = new Vector4[0];
-        Color[] _colors = new Color[0];
-        BoneWeight[] _boneWeights = new BoneWeight[0];
+        // Clear sets every channel empty; bind poses are kept.
+        Vector3[] _vertices;
+        Vector3[] _normals;
+        Vector4[] _tangents;
+        Color[] _colors;
+        BoneWeight[] _boneWeights;
         Matrix4x4[] _bindposes = new Matrix4x4[0];
         // Four UV channels, each kept with all four components.
-        List<Vector4>[] uvs = { new List<Vector4>(), new List<Vector4>(), new List<Vector4>(), new List<Vector4>() };
-        List<int[]> subMeshes = new List<int[]> { new int[0] };
+        List<Vector4>[] uvs = new List<Vector4>[4];
+        List<int[]> subMeshes;
+
+        public Mesh() {
+            Clear();
+        }
 
         public bool isReadable { get; private set; } = true;
 
