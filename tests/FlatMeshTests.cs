@@ -36,7 +36,8 @@ public class FlatMeshTests : SceneFixture {
 
         GameObject _big = Quad("Big", Color.white, false);
         _big.transform.SetParent(_parent.transform);
-        _big.GetComponent<MeshFilter>().sharedMesh.vertices = new Vector3[65001];
+        // Four vertices, but 21,667 triangles flatten to 65,001.
+        _big.GetComponent<MeshFilter>().sharedMesh.triangles = new int[65001];
         Assert.Equal(FlatMeshGenerator.COMBINE_INFO.VertexCountLimitExceeded, FlatMeshGenerator.CanBeMeshesCombined(_parent.transform));
 
         // An inactive child still counts.

@@ -125,7 +125,7 @@ namespace VacuumShaders.FlatMeshGenerator {
         public static COMBINE_INFO CanBeMeshesCombined(Transform _parent) {
             // Checks run in order and the first failure is returned. Inactive children count too,
             // and any skinned renderer blocks combining. The limit is compared with the sum of the
-            // source vertex counts.
+            // source index counts, which are the vertex counts of the flattened meshes.
             if(_parent == null)
                 return COMBINE_INFO.ParentIsNull;
 
@@ -144,7 +144,7 @@ namespace VacuumShaders.FlatMeshGenerator {
 
             int _totalVertexCount = 0;
             for(int i = 0; i < _meshFilters.Length; i++) {
-                _totalVertexCount += _meshFilters[i].sharedMesh.vertexCount;
+                _totalVertexCount += _meshFilters[i].sharedMesh.triangles.Length;
             }
 
             if(_totalVertexCount > maxVertexCount)
