@@ -106,6 +106,23 @@ public class FlatTerrainTests : SceneFixture {
     }
 
     [Fact]
+    public void GenerateFlatTerrain_RepeatsALayerTiledAcrossTheTerrain() {
+        // Red bottom row, blue top row; four tiles along z put the first centroid 1.332 tiles in.
+        Texture2D _tiles = new Texture2D(2, 2);
+        _tiles.SetPixels(new[] { Red, Red, Blue, Blue });
+        _tiles.Apply();
+        Terrain _terrain = Hill(_tiles);
+        _terrain.terrainData.splatPrototypes[0].tileSize = new Vector2(100, 25);
+        INFO[] _info;
+        string[] _full;
+
+        Mesh _mesh = Convert(_terrain, Options(1, 3), out _info, out _full)[0];
+
+        AssertColor(Color.Lerp(Red, Blue, 0.164f), _mesh.colors[0]);
+        Assert.Equal(TextureWrapMode.Repeat, _tiles.wrapMode);
+    }
+
+    [Fact]
     public void GenerateFlatTerrain_SamplesTheMipLevelChosenByTheBias() {
         Texture2D _withMips = HalfWhite(true);
         Texture2D _noMips = HalfWhite(false);
