@@ -126,6 +126,8 @@ public class FlatMeshTests : SceneFixture {
         Mesh _base = Convert(Quad("Q", Color.white, false, MaterialWith(("_MainTex", _noMips))), _options, out _info);
         Assert.Equal(new[] { INFO.Mesh_Texture_1_Has_No_Mipmaps }, _info);
         AssertColor(Color.white, _base.colors[0]);
+        // The material's own texture outlives the conversion.
+        Assert.False(_noMips == null);
     }
 
     // Main texture (0.2, 0.4, 0.6, 0.8), second texture (0.5, 0.25, 1, 0.25), vertex alpha 0.75.

@@ -138,6 +138,7 @@ public class FlatTerrainTests : SceneFixture {
         _mesh = Convert(Hill(_noMips, Plain(Blue)), _options, out _info, out _full)[0];
         Assert.Equal(new[] { INFO.Terrain_Splatmap_Has_No_Mipmaps }, _info);
         AssertColor(Color.white, _mesh.colors[0]);
+        Assert.False(_noMips == null);
     }
 
     [Fact]

@@ -623,6 +623,9 @@ namespace VacuumShaders.FlatMeshGenerator {
                             if(_mainTextures[i].mipmapCount == 1) {
                                 buildInfo.Add(CONVERTION_INFO.Mesh_Texture_1_Has_No_Mipmaps);
                                 buildInfoFull.Add("(" + renderer.name + ") materials[" + i + "] texture parameter (" + flatMeshOptions.texture_1_Name + ") has no mipmaps. Main texture will be baked without mipmaps.");
+                                // A private copy, as with mipmaps, so that blur and Cleanup leave the
+                                // material's own texture alone.
+                                _mainTextures[i] = Object.Instantiate(_mainTextures[i]);
                             }
                             else {
                                 // Lerp clamps the bias to 0..1 and the cast truncates, so the
@@ -810,6 +813,7 @@ namespace VacuumShaders.FlatMeshGenerator {
                             if(_secondTextures[i].mipmapCount == 1) {
                                 buildInfo.Add(CONVERTION_INFO.Mesh_Texture_2_Has_No_Mipmaps);
                                 buildInfoFull.Add("(" + renderer.name + ") materials[" + i + "] texture parameter (" + flatMeshOptions.texture_2_Name + ") has no mipmaps. Second texture will be baked without mipmaps.");
+                                _secondTextures[i] = Object.Instantiate(_secondTextures[i]);
                             }
                             else {
                                 int _mipLevel = (int)Mathf.Lerp(1, _secondTextures[i].mipmapCount - 1, flatMeshOptions.texture_2_mipmapBias);
@@ -984,6 +988,7 @@ namespace VacuumShaders.FlatMeshGenerator {
                     if(splatmaps[i].mipmapCount == 1) {
                         buildInfo.Add(CONVERTION_INFO.Terrain_Splatmap_Has_No_Mipmaps);
                         buildInfoFull.Add("(" + terrain.name + ") splat texture (" + terrain.terrainData.splatPrototypes[i].texture.name + ") has no mipmaps. Terrain texture will be baked without mipmaps.");
+                        splatmaps[i] = Object.Instantiate(splatmaps[i]);
                     }
                     else {
                         int _mipLevel = (int)Mathf.Lerp(1, splatmaps[i].mipmapCount - 1, flatTerrainOptions.mipmapBias);

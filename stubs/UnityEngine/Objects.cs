@@ -33,6 +33,16 @@ namespace UnityEngine {
 
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { DestroyImmediate(obj); }
 
+        // A copy named as the engine names it; each type copies the data it holds itself.
+        public static T Instantiate<T>(T original) where T : Object {
+            T _copy = (T)original.MemberwiseClone();
+            _copy.name = original.name + "(Clone)";
+            _copy.CopyOwnData();
+            return _copy;
+        }
+
+        protected virtual void CopyOwnData() { }
+
         // The first component of the type on a live, active game object.
         public static Object FindObjectOfType(Type type) {
             foreach(GameObject _go in GameObject.live) {

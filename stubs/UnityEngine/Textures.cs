@@ -54,6 +54,8 @@ namespace UnityEngine {
 
         public int mipmapCount { get { return mips.Length; } }
 
+        protected override void CopyOwnData() { mips = Array.ConvertAll(mips, m => (Color[])m.Clone()); }
+
         void CheckReadable() {
             if(readable == false)
                 throw new InvalidOperationException("Texture '" + name + "' is not readable.");
