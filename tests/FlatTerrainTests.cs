@@ -139,6 +139,11 @@ public class FlatTerrainTests : SceneFixture {
         Assert.Equal(new[] { INFO.Terrain_Splatmap_Has_No_Mipmaps }, _info);
         AssertColor(Color.white, _mesh.colors[0]);
         Assert.False(_noMips == null);
+
+        // A layer with no texture is baked from the mipless white texture.
+        _mesh = Convert(Hill(null, Plain(Blue)), _options, out _info, out _full)[0];
+        Assert.Equal(new[] { INFO.Terrain_Splatmap_Is_Null, INFO.Terrain_Splatmap_Has_No_Mipmaps }, _info);
+        AssertColor(Color.white, _mesh.colors[0]);
     }
 
     [Fact]

@@ -987,7 +987,7 @@ namespace VacuumShaders.FlatMeshGenerator {
                 if(flatTerrainOptions.useMipmap) {
                     if(splatmaps[i].mipmapCount == 1) {
                         buildInfo.Add(CONVERTION_INFO.Terrain_Splatmap_Has_No_Mipmaps);
-                        buildInfoFull.Add("(" + terrain.name + ") splat texture (" + terrain.terrainData.splatPrototypes[i].texture.name + ") has no mipmaps. Terrain texture will be baked without mipmaps.");
+                        buildInfoFull.Add("(" + terrain.name + ") splat texture (" + splatmaps[i].name + ") has no mipmaps. Terrain texture will be baked without mipmaps.");
                         splatmaps[i] = Object.Instantiate(splatmaps[i]);
                     }
                     else {
