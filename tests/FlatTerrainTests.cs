@@ -163,7 +163,8 @@ public class FlatTerrainTests : SceneFixture {
         Assert.Equal(new[] { INFO.Terrain_Has_No_Textures }, _info);
         Assert.Equal(new[] { "(Hill) has no splat textures. Terrain texture will not be baked." }, _full);
         Assert.All(_meshes, m => Assert.Equal(24, m.vertexCount));
-        AssertColor(Color.clear, _meshes[0].colors[0]);
+        Assert.All(_meshes, m => AssertColor(Color.white, m.colors[0]));
+        AssertColor(Color.white, Convert(_terrain, Options(1, 3), out _info, out _full)[0].colors[0]);
     }
 
     [Fact]

@@ -929,7 +929,8 @@ namespace VacuumShaders.FlatMeshGenerator {
             if(terrain.terrainData.splatPrototypes == null || terrain.terrainData.splatPrototypes.Length == 0) {
                 buildInfo.Add(CONVERTION_INFO.Terrain_Has_No_Textures);
                 buildInfoFull.Add("(" + terrain.name + ") has no splat textures. Terrain texture will not be baked.");
-                // No layers to sum, so the conversion still runs and every colour stays clear.
+                // No layers to sum, so the conversion still runs and every vertex takes the default
+                // colour.
                 splatmaps = new Texture2D[0];
                 return CONVERTION_INFO.Terrain_Splatmap_Is_Null;
             }
@@ -1931,7 +1932,7 @@ namespace VacuumShaders.FlatMeshGenerator {
 
             Color[] _finalColors = new Color[_orgMesh.vertexCount];
 
-            if(flatTerrainOptions == null) {
+            if(flatTerrainOptions == null || splatmaps.Length == 0) {
                 for(int i = 0; i < _orgMesh.vertexCount; i++) {
                     _finalColors[i] = defaultColor;
                 }
@@ -2330,7 +2331,7 @@ namespace VacuumShaders.FlatMeshGenerator {
 
             Color[] _finalColors = new Color[_mesh.vertexCount];
 
-            if(flatTerrainOptions == null) {
+            if(flatTerrainOptions == null || splatmaps.Length == 0) {
                 for(int i = 0; i < _mesh.vertexCount; i++) {
                     _finalColors[i] = defaultColor;
                 }
