@@ -227,7 +227,7 @@ namespace VacuumShaders.FlatMeshGenerator {
                 if(_meshes[i] == null)
                     continue;
 
-                // Intermediate meshes stay hidden and unsaved; they are cleared after combining.
+                // Intermediate meshes stay hidden and unsaved; they are destroyed after combining.
                 _meshes[i].hideFlags = HideFlags.HideAndDontSave;
 
 
@@ -257,10 +257,11 @@ namespace VacuumShaders.FlatMeshGenerator {
             _parent.transform.localScale = _tempScale;
 
 
-            // Cleared once the combined mesh holds the merged data.
+            // Destroyed once the combined mesh holds the merged data.
             for(int i = 0; i < _meshes.Length; i++) {
                 if(_meshes[i] != null) {
                     _meshes[i].Clear();
+                    Object.DestroyImmediate(_meshes[i]);
                     _meshes[i] = null;
                 }
             }
@@ -1926,8 +1927,11 @@ namespace VacuumShaders.FlatMeshGenerator {
             string _meshName = _orgMesh.name;
             // Flattening replaces the shared-vertex grid passed by reference. CopyMeshAsFlat
             // averages the smooth normals of the padded grid per face, so the ring still has to be
-            // present up to this point and is only removed below.
+            // present up to this point and is only removed below. The grid is destroyed once
+            // copied.
+            Mesh _paddedMesh = _orgMesh;
             _orgMesh = CopyMeshAsFlat(ref _orgMesh);
+            Object.DestroyImmediate(_paddedMesh);
             _orgMesh.name = CorrectName(_meshName);
 
             Color[] _finalColors = new Color[_orgMesh.vertexCount];
@@ -2326,7 +2330,9 @@ namespace VacuumShaders.FlatMeshGenerator {
 
 
             string _meshName = _mesh.name;
+            Mesh _gridMesh = _mesh;
             _mesh = CopyMeshAsFlat(ref _mesh);
+            Object.DestroyImmediate(_gridMesh);
             _mesh.name = CorrectName(_meshName);
 
             Color[] _finalColors = new Color[_mesh.vertexCount];
