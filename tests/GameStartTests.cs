@@ -65,20 +65,22 @@ public class GameStartTests : SceneFixture {
     }
 
     [Fact]
-    public void EscapeHeld_ReopensTheRatingWindowOnEveryFrame() {
+    public void EscapeHeld_OpensTheRatingWindowOnlyInItsFirstFrame() {
         Input.keysHeld.Add(KeyCode.Escape);
         MonoBehaviour.RunFrame();
         menu.RateLater();
 
         MonoBehaviour.RunFrame();
 
-        Assert.True(menu.RateWind.activeSelf);
-        Assert.False(menu.ExitWind.activeSelf);
+        Assert.False(menu.RateWind.activeSelf);
+        Assert.True(menu.ExitWind.activeSelf);
+        Assert.Equal(2, AudioSource.playedClips.Count);
 
         Input.keysHeld.Clear();
-        menu.RateLater();
         MonoBehaviour.RunFrame();
-        Assert.True(menu.ExitWind.activeSelf);
+        Input.keysHeld.Add(KeyCode.Escape);
+        MonoBehaviour.RunFrame();
+        Assert.True(menu.RateWind.activeSelf);
     }
 
     [Fact]

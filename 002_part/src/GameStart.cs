@@ -30,9 +30,9 @@ public class GameStart : MonoBehaviour {
     }
     // Update is called once per frame
     void Update() {
-        // Checked every frame, so Exit() runs again on each frame the key stays held; the rating
-        // prompt always comes before the quit prompt.
-        if (Input.GetKey(KeyCode.Escape)) {
+        // Only the frame the key goes down runs Exit(); the rating prompt always comes before the
+        // quit prompt.
+        if (Input.GetKeyDown(KeyCode.Escape)) {
             Exit();
         }
     }

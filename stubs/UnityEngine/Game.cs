@@ -44,8 +44,11 @@ namespace UnityEngine {
     public static class Input {
         // The keys held down during the coming frames.
         public static readonly HashSet<KeyCode> keysHeld = new HashSet<KeyCode>();
+        // The keys held during the last frame; the frame call keeps it.
+        internal static readonly HashSet<KeyCode> keysHeldLastFrame = new HashSet<KeyCode>();
 
-        public static bool GetKey(KeyCode key) { return keysHeld.Contains(key); }
+        // True only in the first frame that the key is held.
+        public static bool GetKeyDown(KeyCode key) { return keysHeld.Contains(key) && keysHeldLastFrame.Contains(key) == false; }
     }
 
     public static class Time {

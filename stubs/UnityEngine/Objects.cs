@@ -223,6 +223,8 @@ namespace UnityEngine {
                 _b.Call("Update");
             foreach(MonoBehaviour _b in _active)
                 _b.Call("OnGUI");
+            Input.keysHeldLastFrame.Clear();
+            Input.keysHeldLastFrame.UnionWith(Input.keysHeld);
         }
 
         void Call(string method) {
