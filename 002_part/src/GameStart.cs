@@ -17,7 +17,9 @@ public class GameStart : MonoBehaviour {
         // Time.timeScale is global and survives scene loads, so it is set back to normal speed
         // here.
         Time.timeScale = 1.0f;
-        VolumeTrig = true;
+        // AudioListener.volume outlives the scene, so the button starts from the current volume.
+        VolumeTrig = AudioListener.volume > 0;
+        VolumeButton.GetComponent<Image>().sprite = VolumeTrig ? VolumeOn : VolumeOff;
         ExitWind.SetActive(false);
         RateWind.SetActive(false);
         int Som_saved = PlayerPrefs.GetInt("TotalScore");
