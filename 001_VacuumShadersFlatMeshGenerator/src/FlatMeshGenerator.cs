@@ -433,7 +433,7 @@ namespace VacuumShaders.FlatMeshGenerator {
             else if(_skinnedMeshRenderer != null)
                 _rendMaterials = _skinnedMeshRenderer.sharedMaterials;
 
-            if(_rendMaterials == null) {
+            if(_rendMaterials == null || _rendMaterials.Length == 0) {
                 buildInfo.Add(CONVERTION_INFO.Material_Is_Null);
                 buildInfoFull.Add("(" + renderer.name + ") has no materials");
 
@@ -1173,8 +1173,9 @@ namespace VacuumShaders.FlatMeshGenerator {
                     int _jj = _indices[i + 1];
                     int _jj2 = _indices[i + 2];
 
-                    // Nothing to bake for this submesh: white keeps the face neutral.
-                    if(perSubMeshData[_subMeshID].tintColor == false && perSubMeshData[_subMeshID].mainTexture == false && flatMeshOptions.includeVertexColor == false) {
+                    // Nothing to bake for this submesh, or no materials at all: white keeps the face
+                    // neutral.
+                    if(flatMeshOptions == null || (perSubMeshData[_subMeshID].tintColor == false && perSubMeshData[_subMeshID].mainTexture == false && flatMeshOptions.includeVertexColor == false)) {
                         _color.Add(defaultColor);
                         _color.Add(defaultColor);
                         _color.Add(defaultColor);
@@ -1423,7 +1424,7 @@ namespace VacuumShaders.FlatMeshGenerator {
             _nMesh.colors = _color.ToArray();
 
 
-            if(flatMeshOptions.mergeSubMaterials && _nMesh.subMeshCount > 1)
+            if(flatMeshOptions != null && flatMeshOptions.mergeSubMaterials && _nMesh.subMeshCount > 1)
                 RemoveSubMeshes(ref _nMesh);
 
 
