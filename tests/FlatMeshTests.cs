@@ -250,6 +250,8 @@ public class FlatMeshTests : SceneFixture {
         _flat = Convert(_noColors, _options, out _info);
         Assert.Equal(new[] { INFO.Invalid_Vertex_Color }, _info);
         Assert.Equal(1, _flat.colors[0].a, 3);
+        _options.includeVertexColor = false;
+        Assert.Equal(1, Convert(_noColors, _options, out _info).colors[0].a, 3);
 
         // A renderer with an empty material list is baked white.
         _flat = Convert(Quad("Bare", Color.white, false), _options, out _info);

@@ -1162,6 +1162,10 @@ namespace VacuumShaders.FlatMeshGenerator {
             Vector2[] _UV = _nMesh.uv;
             Vector2[] _UV2 = _nMesh.uv2;
             Color[] _VCol = _nMesh.colors;
+            // Without vertex colours the mesh counts as white, also where only their alpha is
+            // read.
+            if(_VCol.Length == 0)
+                _VCol = System.Array.ConvertAll(new Color[_nMesh.vertexCount], c => Color.white);
 
             List<Color> _color = new List<Color>();
 
