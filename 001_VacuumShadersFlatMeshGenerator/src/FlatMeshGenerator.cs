@@ -976,7 +976,8 @@ namespace VacuumShaders.FlatMeshGenerator {
                     splatmapOffset[i] = Vector2.zero;
                 }
                 else {
-                    // The layer's own wrap mode is kept, so a tiled layer repeats across the terrain.
+                    // The layer's own wrap mode is kept, so a tiled layer repeats across the
+                    // terrain.
                     splatmaps[i] = terrain.terrainData.splatPrototypes[i].texture;
                     splatmapSize[i] = terrain.terrainData.splatPrototypes[i].tileSize;
                     splatmapOffset[i] = terrain.terrainData.splatPrototypes[i].tileOffset;
