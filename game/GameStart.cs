@@ -22,7 +22,7 @@ public class GameStart : MonoBehaviour {
         VolumeButton.GetComponent<Image>().sprite = VolumeTrig ? VolumeOn : VolumeOff;
         ExitWind.SetActive(false);
         RateWind.SetActive(false);
-        int Som_saved = PlayerPrefs.GetInt("TotalScore");
+        int totalScore = PlayerPrefs.GetInt("TotalScore");
     }
 
     public void PlaySound()
