@@ -200,29 +200,29 @@ namespace VacuumShaders.FlatMeshGenerator {
             Renderer[] _renderers = _parent.GetComponentsInChildren<Renderer>();
             Mesh[] _meshes = new Mesh[_renderers.Length];
 
-            List<CONVERTION_INFO> _bi = new List<CONVERTION_INFO>();
-            List<string> _bfi = new List<string>();
+            List<CONVERTION_INFO> _mergedBuildInfo = new List<CONVERTION_INFO>();
+            List<string> _mergedBuildInfoFull = new List<string>();
 
             string _meshName = string.Empty;
 
             for(int i = 0; i < _renderers.Length; i++) {
                 if(callback != null && _renderers[i] != null)
-                    callback.Invoke(_renderers[i].name + " ", (float)i / (float)_renderers.Length);
+                    callback.Invoke(_renderers[i].name + " ", (float)i / _renderers.Length);
 
                 // Cleanup inside each conversion resets callback, so it is kept here and restored
                 // after the mesh is processed.
-                ProgressFunction _temp = callback;
+                ProgressFunction _savedCallback = callback;
                 callback = null;
                 // Each call rebuilds and then discards the static report lists, so its results are
-                // copied into _bi and _bfi right after.
+                // copied into _mergedBuildInfo and _mergedBuildInfoFull right after.
                 _meshes[i] = GenerateFlatMesh(_renderers[i], out _buildInfo, out _buildInfoFull, _data);
 
                 // Restored and merged before a failed renderer is skipped, so the later renderers
                 // are still reported and the failure stays in the merged report.
-                callback = _temp;
+                callback = _savedCallback;
 
-                _bi.AddRange(_buildInfo);
-                _bfi.AddRange(_buildInfoFull);
+                _mergedBuildInfo.AddRange(_buildInfo);
+                _mergedBuildInfoFull.AddRange(_buildInfoFull);
 
                 if(_meshes[i] == null)
                     continue;
@@ -266,8 +266,8 @@ namespace VacuumShaders.FlatMeshGenerator {
                 }
             }
 
-            _buildInfo = _bi.ToArray();
-            _buildInfoFull = _bfi.ToArray();
+            _buildInfo = _mergedBuildInfo.ToArray();
+            _buildInfoFull = _mergedBuildInfoFull.ToArray();
 
             return _combinedMesh;
         }
@@ -1161,7 +1161,6 @@ namespace VacuumShaders.FlatMeshGenerator {
             _nMesh.name = CorrectName(_originalMesh.name);
 
             Vector2[] _UV = _nMesh.uv;
-            Vector2[] _UV2 = _nMesh.uv2;
             Color[] _VCol = _nMesh.colors;
             // Without vertex colours the mesh counts as white, also where only their alpha is
             // read.
@@ -1174,9 +1173,9 @@ namespace VacuumShaders.FlatMeshGenerator {
                 int[] _indices = _nMesh.GetTriangles(_subMeshID);
 
                 for(int i = 0; i < _indices.Length; i += 3) {
-                    int _j = _indices[i];
-                    int _jj = _indices[i + 1];
-                    int _jj2 = _indices[i + 2];
+                    int _i1 = _indices[i];
+                    int _i2 = _indices[i + 1];
+                    int _i3 = _indices[i + 2];
 
                     // Nothing to bake for this submesh, or no materials at all: white keeps the face
                     // neutral.
@@ -1192,9 +1191,9 @@ namespace VacuumShaders.FlatMeshGenerator {
                         /// Vertex Color
                         if(flatMeshOptions != null) {
                             if(flatMeshOptions.includeVertexColor) {
-                                _finalColor[0] *= _VCol[_j];
-                                _finalColor[1] *= _VCol[_jj];
-                                _finalColor[2] *= _VCol[_jj2];
+                                _finalColor[0] *= _VCol[_i1];
+                                _finalColor[1] *= _VCol[_i2];
+                                _finalColor[2] *= _VCol[_i3];
                             }
                         }
                         /// Variable Tint Color
@@ -1213,11 +1212,11 @@ namespace VacuumShaders.FlatMeshGenerator {
                                 float _alpha3 = 0;
 
                                 // First Texture
-                                Vector2 _uv1 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[_subMeshID]], _UV[_j]) + mainTextures_Offset[mainTexturesIDs[_subMeshID]];
+                                Vector2 _uv1 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[_subMeshID]], _UV[_i1]) + mainTextures_Offset[mainTexturesIDs[_subMeshID]];
                                 // Tiling then offset, as the material's texture scale and offset
                                 // define them. The IDs point into the deduplicated texture arrays.
-                                Vector2 _uv2 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[_subMeshID]], _UV[_jj]) + mainTextures_Offset[mainTexturesIDs[_subMeshID]];
-                                Vector2 _uv3 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[_subMeshID]], _UV[_jj2]) + mainTextures_Offset[mainTexturesIDs[_subMeshID]];
+                                Vector2 _uv2 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[_subMeshID]], _UV[_i2]) + mainTextures_Offset[mainTexturesIDs[_subMeshID]];
+                                Vector2 _uv3 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[_subMeshID]], _UV[_i3]) + mainTextures_Offset[mainTexturesIDs[_subMeshID]];
 
                                 Color _tex1;
                                 Color _tex2;
@@ -1243,9 +1242,9 @@ namespace VacuumShaders.FlatMeshGenerator {
                                 float _alpha32 = 0;
 
                                 if(string.IsNullOrEmpty(flatMeshOptions.texture_2_Name) == false && perSubMeshData[_subMeshID].secondTexture) {
-                                    Vector2 _uv12 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[_subMeshID]], _UV[_j]) + secondTextures_Offset[secondTexturesIDs[_subMeshID]];
-                                    Vector2 _uv22 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[_subMeshID]], _UV[_jj]) + secondTextures_Offset[secondTexturesIDs[_subMeshID]];
-                                    Vector2 _uv32 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[_subMeshID]], _UV[_jj2]) + secondTextures_Offset[secondTexturesIDs[_subMeshID]];
+                                    Vector2 _uv12 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[_subMeshID]], _UV[_i1]) + secondTextures_Offset[secondTexturesIDs[_subMeshID]];
+                                    Vector2 _uv22 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[_subMeshID]], _UV[_i2]) + secondTextures_Offset[secondTexturesIDs[_subMeshID]];
+                                    Vector2 _uv32 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[_subMeshID]], _UV[_i3]) + secondTextures_Offset[secondTexturesIDs[_subMeshID]];
 
                                     GetSampledTexture(flatMeshOptions.samplingType, secondTextures[secondTexturesIDs[_subMeshID]], _uv12, _uv22, _uv32, out _tex1_2, out _tex2_2, out _tex3_2);
                                     _alpha12 = _tex1_2.a;
@@ -1309,22 +1308,22 @@ namespace VacuumShaders.FlatMeshGenerator {
                                             break;
 
                                         case FlatMeshOptions.BLEND_TYPE.VertexColorAlpha:
-                                            _tex1 = Color.Lerp(_tex1, _tex1_2, _VCol[_j].a);
-                                            _tex2 = Color.Lerp(_tex2, _tex2_2, _VCol[_jj].a);
-                                            _tex3 = Color.Lerp(_tex3, _tex3_2, _VCol[_jj2].a);
+                                            _tex1 = Color.Lerp(_tex1, _tex1_2, _VCol[_i1].a);
+                                            _tex2 = Color.Lerp(_tex2, _tex2_2, _VCol[_i2].a);
+                                            _tex3 = Color.Lerp(_tex3, _tex3_2, _VCol[_i3].a);
                                             break;
 
                                         case FlatMeshOptions.BLEND_TYPE.VertexColorAlphaInvert:
-                                            _tex1 = Color.Lerp(_tex1_2, _tex1, _VCol[_j].a);
-                                            _tex2 = Color.Lerp(_tex2_2, _tex2, _VCol[_jj].a);
-                                            _tex3 = Color.Lerp(_tex3_2, _tex3, _VCol[_jj2].a);
+                                            _tex1 = Color.Lerp(_tex1_2, _tex1, _VCol[_i1].a);
+                                            _tex2 = Color.Lerp(_tex2_2, _tex2, _VCol[_i2].a);
+                                            _tex3 = Color.Lerp(_tex3_2, _tex3, _VCol[_i3].a);
                                             break;
                                     }
                                 }
 
 
                                 /// Alpha
-                                bool _useSecTex = (string.IsNullOrEmpty(flatMeshOptions.texture_2_Name) == false) ? true : false;
+                                bool _useSecTex = string.IsNullOrEmpty(flatMeshOptions.texture_2_Name) == false;
 
                                 // Only the option name is checked for _useSecTex, so each case
                                 // also tests the submesh's own second texture flag. These rules
@@ -1390,15 +1389,15 @@ namespace VacuumShaders.FlatMeshGenerator {
                                         break;
 
                                     case FlatMeshOptions.ALPHA.VertexAlpha:
-                                        _tex1.a = _VCol[_j].a;
-                                        _tex2.a = _VCol[_jj].a;
-                                        _tex3.a = _VCol[_jj2].a;
+                                        _tex1.a = _VCol[_i1].a;
+                                        _tex2.a = _VCol[_i2].a;
+                                        _tex3.a = _VCol[_i3].a;
                                         break;
 
                                     case FlatMeshOptions.ALPHA.VertexAlphaInvert:
-                                        _tex1.a = 1 - _VCol[_j].a;
-                                        _tex2.a = 1 - _VCol[_jj].a;
-                                        _tex3.a = 1 - _VCol[_jj2].a;
+                                        _tex1.a = 1 - _VCol[_i1].a;
+                                        _tex2.a = 1 - _VCol[_i2].a;
+                                        _tex3.a = 1 - _VCol[_i3].a;
                                         break;
 
                                 }
@@ -1513,47 +1512,47 @@ namespace VacuumShaders.FlatMeshGenerator {
                 _indices.Add(new List<int>());
 
                 for(int j = 0; j < _indicesOldStyle.Length; j += 3) {
-                    int _f = _indicesOldStyle[j];
-                    int _ff = _indicesOldStyle[j + 1];
-                    int _ff2 = _indicesOldStyle[j + 2];
+                    int _i1 = _indicesOldStyle[j];
+                    int _i2 = _indicesOldStyle[j + 1];
+                    int _i3 = _indicesOldStyle[j + 2];
 
                     _indices[_indices.Count - 1].Add(_vertexIndex++);
                     _indices[_indices.Count - 1].Add(_vertexIndex++);
                     _indices[_indices.Count - 1].Add(_vertexIndex++);
 
-                    _vertex.Add(_vertices[_f]);
-                    _vertex.Add(_vertices[_ff]);
-                    _vertex.Add(_vertices[_ff2]);
+                    _vertex.Add(_vertices[_i1]);
+                    _vertex.Add(_vertices[_i2]);
+                    _vertex.Add(_vertices[_i3]);
 
                     if(_isValidUV) {
-                        _uv.Add(_UV[_f]);
-                        _uv.Add(_UV[_ff]);
-                        _uv.Add(_UV[_ff2]);
+                        _uv.Add(_UV[_i1]);
+                        _uv.Add(_UV[_i2]);
+                        _uv.Add(_UV[_i3]);
                     }
 
                     if(_isValidUV2) {
-                        _uv2.Add(_UV2[_f]);
-                        _uv2.Add(_UV2[_ff]);
-                        _uv2.Add(_UV2[_ff2]);
+                        _uv2.Add(_UV2[_i1]);
+                        _uv2.Add(_UV2[_i2]);
+                        _uv2.Add(_UV2[_i3]);
                     }
 
                     if(_isValidUV3) {
-                        _uv3.Add(_UV3[_f]);
-                        _uv3.Add(_UV3[_ff]);
-                        _uv3.Add(_UV3[_ff2]);
+                        _uv3.Add(_UV3[_i1]);
+                        _uv3.Add(_UV3[_i2]);
+                        _uv3.Add(_UV3[_i3]);
                     }
 
                     if(_isValidUV4) {
-                        _uv4.Add(_UV4[_f]);
-                        _uv4.Add(_UV4[_ff]);
-                        _uv4.Add(_UV4[_ff2]);
+                        _uv4.Add(_UV4[_i1]);
+                        _uv4.Add(_UV4[_i2]);
+                        _uv4.Add(_UV4[_i3]);
                     }
 
                     if(_isValidNormal) {
                         // The face normal is the normalized average of the three corner normals
                         // and is given to all three corners, which makes the shading flat. If the
                         // corner normals cancel out, normalized yields a zero vector.
-                        Vector3 _normal3d = (_normals[_f] + _normals[_ff] + _normals[_ff2]) / 3.0f;
+                        Vector3 _normal3d = (_normals[_i1] + _normals[_i2] + _normals[_i3]) / 3.0f;
                         _normal3d = _normal3d.normalized;
 
                         _normal.Add(_normal3d);
@@ -1563,23 +1562,23 @@ namespace VacuumShaders.FlatMeshGenerator {
 
                     // Tangents are copied per corner, not averaged.
                     if(_isValidTangent) {
-                        _tangent.Add(_tangents[_f]);
-                        _tangent.Add(_tangents[_ff]);
-                        _tangent.Add(_tangents[_ff2]);
+                        _tangent.Add(_tangents[_i1]);
+                        _tangent.Add(_tangents[_i2]);
+                        _tangent.Add(_tangents[_i3]);
                     }
 
 
                     if(_isValidColor) {
-                        _color.Add(_colors[_f]);
-                        _color.Add(_colors[_ff]);
-                        _color.Add(_colors[_ff2]);
+                        _color.Add(_colors[_i1]);
+                        _color.Add(_colors[_i2]);
+                        _color.Add(_colors[_i3]);
                     }
 
 
                     if(_isValidBoneWeight) {
-                        _boneWeight.Add(_boneWeights[_f]);
-                        _boneWeight.Add(_boneWeights[_ff]);
-                        _boneWeight.Add(_boneWeights[_ff2]);
+                        _boneWeight.Add(_boneWeights[_i1]);
+                        _boneWeight.Add(_boneWeights[_i2]);
+                        _boneWeight.Add(_boneWeights[_i3]);
                     }
                 }
             }
@@ -1646,14 +1645,14 @@ namespace VacuumShaders.FlatMeshGenerator {
             terrainMeshes = new Mesh[flatTerrainOptions.chunkCountHorizontal * flatTerrainOptions.chunkCountVertical];
             TerrainData _terrainData = terrain.terrainData;
 
-            int _vertexCountVertical = flatTerrainOptions.vertexCountVertical - 1;
-            int _vertexCountHorizontal = flatTerrainOptions.vertexCountHorizontal - 1;
+            int _cellCountVertical = flatTerrainOptions.vertexCountVertical - 1;
+            int _cellCountHorizontal = flatTerrainOptions.vertexCountHorizontal - 1;
 
 
-            if(_vertexCountVertical < 1)
-                _vertexCountVertical = 1;
-            if(_vertexCountHorizontal < 1)
-                _vertexCountHorizontal = 1;
+            if(_cellCountVertical < 1)
+                _cellCountVertical = 1;
+            if(_cellCountHorizontal < 1)
+                _cellCountHorizontal = 1;
 
             int _count = -1;
 
@@ -1669,8 +1668,8 @@ namespace VacuumShaders.FlatMeshGenerator {
                                                                                     (1.0f + _count) / (flatTerrainOptions.chunkCountHorizontal * flatTerrainOptions.chunkCountVertical));
 
 
-                    float _squareX = _chunkH_Width / _vertexCountHorizontal;
-                    float _squareZ = _chunkV_Length / _vertexCountVertical;
+                    float _squareX = _chunkH_Width / _cellCountHorizontal;
+                    float _squareZ = _chunkV_Length / _cellCountVertical;
 
 
                     // One vertex more than cells per row, plus a one-cell ring on every side. The
@@ -1678,17 +1677,17 @@ namespace VacuumShaders.FlatMeshGenerator {
                     // normals are recalculated, and GenerateTerrainFinalChunks trims it off. For 3
                     // vertices in both directions the grid is 5 × 5 vertices around 2 × 2 real
                     // cells.
-                    int _numX = _vertexCountVertical + 1 + 2;
-                    int _numZ = _vertexCountHorizontal + 1 + 2;
+                    int _vertexCountVertical = _cellCountVertical + 1 + 2;
+                    int _vertexCountHorizontal = _cellCountHorizontal + 1 + 2;
 
-                    List<Vector3> _terrainVertices = new List<Vector3>(_numZ * _numX);
-                    List<int> _terrainTriangles = new List<int>((_vertexCountVertical + 2) * (_vertexCountHorizontal + 2) * 2 * 3);
-                    Vector2[] _terrainUVs = new Vector2[_numZ * _numX];
+                    List<Vector3> _terrainVertices = new List<Vector3>(_vertexCountHorizontal * _vertexCountVertical);
+                    List<int> _terrainTriangles = new List<int>((_cellCountVertical + 2) * (_cellCountHorizontal + 2) * 2 * 3);
+                    Vector2[] _terrainUVs = new Vector2[_vertexCountHorizontal * _vertexCountVertical];
 
                     int _vertexCount = -1;
 
-                    for(int _z = 0; _z < _numX; _z++) {
-                        for(int _x = 0; _x < _numZ; _x++) {
+                    for(int _z = 0; _z < _vertexCountVertical; _z++) {
+                        for(int _x = 0; _x < _vertexCountHorizontal; _x++) {
                             // The grid starts one cell before the chunk corner, so the ring
                             // reaches into the neighbouring chunk or past the terrain edge. UVs
                             // are clamped to 0..1, so ring vertices past the edge reuse edge UVs.
@@ -1703,24 +1702,24 @@ namespace VacuumShaders.FlatMeshGenerator {
                     }
 
 
-                    int _index = 0;
-                    int _elevation = 0;
+                    int _rowStart = 0;
+                    int _nextRowStart = 0;
                     _vertexCount = -1;
                     // Emits two triangles per cell over the padded (cells + 2) × (cells + 2) area.
-                    // _index is the start of the current vertex row and _elevation the start of
-                    // the next. With 5 vertices per row, cell (0, 0) gives (0, 5, 6) and (1, 0,
+                    // _rowStart is the start of the current vertex row and _nextRowStart the start
+                    // of the next. With 5 vertices per row, cell (0, 0) gives (0, 5, 6) and (1, 0,
                     // 6).
-                    for(int _x = 0; _x < (_vertexCountVertical + 1) + 1; _x++) {
-                        _index = _x * _numZ;
-                        _elevation += _numZ;
+                    for(int _z = 0; _z < (_cellCountVertical + 1) + 1; _z++) {
+                        _rowStart = _z * _vertexCountHorizontal;
+                        _nextRowStart += _vertexCountHorizontal;
 
-                        for(int _z = 0; _z < (_vertexCountHorizontal + 1) + 1; _z++) {
-                            _terrainTriangles.Add(_index + _z);
-                            _terrainTriangles.Add(_elevation + _z);
-                            _terrainTriangles.Add(_elevation + _z + 1);
-                            _terrainTriangles.Add(_index + _z + 1);
-                            _terrainTriangles.Add(_index + _z);
-                            _terrainTriangles.Add(_elevation + _z + 1);
+                        for(int _x = 0; _x < (_cellCountHorizontal + 1) + 1; _x++) {
+                            _terrainTriangles.Add(_rowStart + _x);
+                            _terrainTriangles.Add(_nextRowStart + _x);
+                            _terrainTriangles.Add(_nextRowStart + _x + 1);
+                            _terrainTriangles.Add(_rowStart + _x + 1);
+                            _terrainTriangles.Add(_rowStart + _x);
+                            _terrainTriangles.Add(_nextRowStart + _x + 1);
 
                             _vertexCount += 6;
                         }
@@ -1766,8 +1765,8 @@ namespace VacuumShaders.FlatMeshGenerator {
 
             if(flatTerrainOptions != null) {
                 _ind = -1;
-                for(int _x1 = 0; _x1 < _vertexCountVertical; _x1++) {
-                    for(int _z1 = 0; _z1 < _vertexCountHorizontal; _z1++) {
+                for(int _z1 = 0; _z1 < _vertexCountVertical; _z1++) {
+                    for(int _x1 = 0; _x1 < _vertexCountHorizontal; _x1++) {
                         //////// Texture
                         ///// Sample Terrain 
                         Vector2 _uv1 = _UV[++_ind] * 0.999f;
@@ -1971,7 +1970,7 @@ namespace VacuumShaders.FlatMeshGenerator {
             List<int> _triangles = new List<int>(_orgMesh.triangles);
             List<Vector3> _vertices = new List<Vector3>(_orgMesh.vertices);
             int[] _invalidIDs = null;
-            int[] _invalidAdd = null;
+            int[] _invalidTriangles = null;
 
 
             /////// extra IDs to remove
@@ -2008,36 +2007,36 @@ namespace VacuumShaders.FlatMeshGenerator {
             }
 
 
-            //////// Invalid Normals
-            _invalidAdd = new int[(4 * (flatTerrainOptions.vertexCountHorizontal - 1)) + (4 * (flatTerrainOptions.vertexCountVertical - 1)) + 8];
+            //////// Border triangles to remove
+            _invalidTriangles = new int[(4 * (flatTerrainOptions.vertexCountHorizontal - 1)) + (4 * (flatTerrainOptions.vertexCountVertical - 1)) + 8];
             _invInd = 0;
             _index2 = 0;
             for(int i = 0; i < (flatTerrainOptions.vertexCountHorizontal + 1); i++) {
-                _invalidAdd[_invInd++] = _index2++;
-                _invalidAdd[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
             }
 
             for(int i = 0; i < (flatTerrainOptions.vertexCountVertical - 1); i++) {
-                _invalidAdd[_invInd++] = _index2++;
-                _invalidAdd[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
 
                 _index2 += 2 * (flatTerrainOptions.vertexCountHorizontal - 1);
 
-                _invalidAdd[_invInd++] = _index2++;
-                _invalidAdd[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
             }
 
             for(int i = 0; i < (flatTerrainOptions.vertexCountHorizontal + 1); i++) {
-                _invalidAdd[_invInd++] = _index2++;
-                _invalidAdd[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
+                _invalidTriangles[_invInd++] = _index2++;
             }
 
 
 
             // Removal runs from the highest triangle down, and within a triangle from the third
             // index to the first, so every pending position still refers to the unshifted list.
-            for(int i = _invalidAdd.Length - 1; i >= 0; i--) {
-                int _ind2 = _invalidAdd[i];
+            for(int i = _invalidTriangles.Length - 1; i >= 0; i--) {
+                int _ind2 = _invalidTriangles[i];
 
                 _triangles.RemoveAt(_ind2 * 3 + 2);
                 _triangles.RemoveAt(_ind2 * 3 + 1);
@@ -2045,26 +2044,26 @@ namespace VacuumShaders.FlatMeshGenerator {
             }
 
 
-            // The surviving triangles still carry padded vertex ids. _val is the number of border
-            // vertices before the first interior cell: one full cell row plus one left cell, 6(H +
-            // 1) + 6. Each later row adds twelve more, the right cell of the row before and the
-            // left cell of the new row. For H = V = 3, the first interior vertex 30 becomes 0 and
-            // the next row's first interior vertex 54 becomes 12.
-            int _val = ((flatTerrainOptions.vertexCountHorizontal + 1) * 2 * 3) + 6;
+            // The surviving triangles still carry padded vertex ids. _borderVertexCount is the
+            // number of border vertices before the first interior cell: one full cell row plus one
+            // left cell, 6(H + 1) + 6. Each later row adds twelve more, the right cell of the row
+            // before and the left cell of the new row. For H = V = 3, the first interior vertex 30
+            // becomes 0 and the next row's first interior vertex 54 becomes 12.
+            int _borderVertexCount = ((flatTerrainOptions.vertexCountHorizontal + 1) * 2 * 3) + 6;
             int _index = -1;
             for(int i = 0; i < (flatTerrainOptions.vertexCountVertical - 1); i++) {
                 for(int j = 0; j < (flatTerrainOptions.vertexCountHorizontal - 1); j++) {
                     // The left index is evaluated before the right side, so each statement reads
                     // and rewrites the same, already advanced slot.
-                    _triangles[++_index] = _triangles[_index] - _val;
-                    _triangles[++_index] = _triangles[_index] - _val;
-                    _triangles[++_index] = _triangles[_index] - _val;
-                    _triangles[++_index] = _triangles[_index] - _val;
-                    _triangles[++_index] = _triangles[_index] - _val;
-                    _triangles[++_index] = _triangles[_index] - _val;
+                    _triangles[++_index] = _triangles[_index] - _borderVertexCount;
+                    _triangles[++_index] = _triangles[_index] - _borderVertexCount;
+                    _triangles[++_index] = _triangles[_index] - _borderVertexCount;
+                    _triangles[++_index] = _triangles[_index] - _borderVertexCount;
+                    _triangles[++_index] = _triangles[_index] - _borderVertexCount;
+                    _triangles[++_index] = _triangles[_index] - _borderVertexCount;
                 }
 
-                _val += 12;
+                _borderVertexCount += 12;
             }
 
 
@@ -2110,24 +2109,24 @@ namespace VacuumShaders.FlatMeshGenerator {
 
             // Cells per side are one fewer than vertices. For 3 × 3 vertices on a 100 × 100
             // terrain each cell is 50 units and the mesh has 4 cells.
-            int _vertexCountVertical = flatTerrainOptions.vertexCountVertical - 1;
-            int _vertexCountHorizontal = flatTerrainOptions.vertexCountHorizontal - 1;
+            int _cellCountVertical = flatTerrainOptions.vertexCountVertical - 1;
+            int _cellCountHorizontal = flatTerrainOptions.vertexCountHorizontal - 1;
 
-            float _squareX = _terrainData.size.x / _vertexCountHorizontal;
-            float _squareZ = _terrainData.size.z / _vertexCountVertical;
+            float _squareX = _terrainData.size.x / _cellCountHorizontal;
+            float _squareZ = _terrainData.size.z / _cellCountVertical;
 
 
-            int _numX = _vertexCountVertical + 1;
-            int _numZ = _vertexCountHorizontal + 1;
+            int _vertexCountVertical = _cellCountVertical + 1;
+            int _vertexCountHorizontal = _cellCountHorizontal + 1;
 
-            Vector3[] _terrainVertices = new Vector3[_numZ * _numX];
-            int[] _terrainTriangles = new int[_vertexCountVertical * _vertexCountHorizontal * 2 * 3];
-            Vector2[] _terrainUVs = new Vector2[_numZ * _numX];
+            Vector3[] _terrainVertices = new Vector3[_vertexCountHorizontal * _vertexCountVertical];
+            int[] _terrainTriangles = new int[_cellCountVertical * _cellCountHorizontal * 2 * 3];
+            Vector2[] _terrainUVs = new Vector2[_vertexCountHorizontal * _vertexCountVertical];
 
             int _vertexCount = -1;
 
-            for(int _z = 0; _z < _numX; _z++) {
-                for(int _x = 0; _x < _numZ; _x++) {
+            for(int _z = 0; _z < _vertexCountVertical; _z++) {
+                for(int _x = 0; _x < _vertexCountHorizontal; _x++) {
                     Vector3 _thisCoord = new Vector3(_x * _squareX, 0, _z * _squareZ);
                     _thisCoord.y = terrain.SampleHeight(_thisCoord);
 
@@ -2138,23 +2137,23 @@ namespace VacuumShaders.FlatMeshGenerator {
             }
 
 
-            int _index = 0;
-            int _elevation = 0;
+            int _rowStart = 0;
+            int _nextRowStart = 0;
 
             _vertexCount = -1;
 
             // Same triangle pattern as the chunk grid, without the ring.
-            for(int _x = 0; _x < _vertexCountVertical; _x++) {
-                _index = (_x * _numZ);
-                _elevation += _numZ;
+            for(int _z = 0; _z < _cellCountVertical; _z++) {
+                _rowStart = (_z * _vertexCountHorizontal);
+                _nextRowStart += _vertexCountHorizontal;
 
-                for(int _z = 0; _z < _vertexCountHorizontal; _z++) {
-                    _terrainTriangles[++_vertexCount] = (_index + _z);
-                    _terrainTriangles[++_vertexCount] = (_elevation + _z);
-                    _terrainTriangles[++_vertexCount] = (_elevation + _z + 1);
-                    _terrainTriangles[++_vertexCount] = (_index + _z + 1);
-                    _terrainTriangles[++_vertexCount] = (_index + _z);
-                    _terrainTriangles[++_vertexCount] = (_elevation + _z + 1);
+                for(int _x = 0; _x < _cellCountHorizontal; _x++) {
+                    _terrainTriangles[++_vertexCount] = (_rowStart + _x);
+                    _terrainTriangles[++_vertexCount] = (_nextRowStart + _x);
+                    _terrainTriangles[++_vertexCount] = (_nextRowStart + _x + 1);
+                    _terrainTriangles[++_vertexCount] = (_rowStart + _x + 1);
+                    _terrainTriangles[++_vertexCount] = (_rowStart + _x);
+                    _terrainTriangles[++_vertexCount] = (_nextRowStart + _x + 1);
                 }
             }
 
@@ -2176,7 +2175,7 @@ namespace VacuumShaders.FlatMeshGenerator {
 
 
 
-            Color[] _vertexColors = new Color[_numZ * _numX];
+            Color[] _vertexColors = new Color[_vertexCountHorizontal * _vertexCountVertical];
 
 
             //// Vertex Colors
@@ -2184,8 +2183,8 @@ namespace VacuumShaders.FlatMeshGenerator {
 
             if(flatTerrainOptions != null) {
                 _ind = -1;
-                for(int _x = 0; _x < _numX; _x++) {
-                    for(int _z = 0; _z < _numZ; _z++) {
+                for(int _z = 0; _z < _vertexCountVertical; _z++) {
+                    for(int _x = 0; _x < _vertexCountHorizontal; _x++) {
                         //////// Texture
                         ///// Sample Terrain 
                         Vector2 _uv1 = _terrainUVs[++_ind] * 0.999f;
@@ -2524,17 +2523,17 @@ namespace VacuumShaders.FlatMeshGenerator {
             // Each side is 2 raised to its exponent minus the mip level, floored at 2^0 = 1, so
             // the size matches what GetPixels returns for that level. A 1024 × 512 texture at
             // level 3 becomes 128 × 64.
-            int _width = Pow2(_srcTexture.width) - _mipmap;
-            int _height = Pow2(_srcTexture.height) - _mipmap;
+            int _widthExponent = Log2(_srcTexture.width) - _mipmap;
+            int _heightExponent = Log2(_srcTexture.height) - _mipmap;
 
-            if(_width < 0)
-                _width = 0;
+            if(_widthExponent < 0)
+                _widthExponent = 0;
 
-            if(_height < 0)
-                _height = 0;
+            if(_heightExponent < 0)
+                _heightExponent = 0;
 
 
-            Texture2D _newTex = new Texture2D((int)Mathf.Pow(2, _width), (int)Mathf.Pow(2, _height), TextureFormat.ARGB32, false);
+            Texture2D _newTex = new Texture2D((int)Mathf.Pow(2, _widthExponent), (int)Mathf.Pow(2, _heightExponent), TextureFormat.ARGB32, false);
             _newTex.name = _srcTexture.name + "_mipmap_" + _mipmap;
             _newTex.wrapMode = TextureWrapMode.Repeat;
             // The caller owns this copy; Cleanup destroys it.
@@ -2664,7 +2663,7 @@ namespace VacuumShaders.FlatMeshGenerator {
 
 
         //////////////////////////////////
-        static int Pow2(int _value) {
+        static int Log2(int _value) {
             // Base-2 exponent of a power of two from 2 to 8192. Any other value, including 1,
             // returns 1.
             switch(_value) {
@@ -2736,16 +2735,16 @@ namespace VacuumShaders.FlatMeshGenerator {
         static bool IsTextureReadable(Texture2D _texture){
             // GetPixelBilinear throws for a texture without Read/Write enabled and for a null
             // reference; either way the result is false.
-            bool _r = true;
+            bool _isReadable = true;
 
             try {
                 _texture.GetPixelBilinear(0, 0);
             }
             catch {
-                _r = false;
+                _isReadable = false;
             }
 
-            return _r;
+            return _isReadable;
         }
         
 
